@@ -1,0 +1,37 @@
+using System;
+
+namespace MySockets
+{
+	/// <summary>
+	/// Carries one datagram's bytes and the sender's IP address as text, without the port.
+	/// </summary>
+	public class UDPSocketEventArgs: EventArgs
+	{
+		byte[] data;
+		string strip;
+		public UDPSocketEventArgs(byte[] dt, string str)
+		{
+			data = dt;
+			strip = str;
+		}
+
+		public byte[] m_data
+		{
+			get
+			{
+				return data;			
+			}
+
+		}
+
+		public string m_strIp
+		{
+			get
+			{
+				return strip;			
+			}
+		}
+
+
+	}
+}
