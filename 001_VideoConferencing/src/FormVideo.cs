@@ -163,14 +163,21 @@ namespace VideoConferencing
 
         private void menuItemDisc_Click(object sender, System.EventArgs e)
         {
+            // Also reached from the chat socket's thread when the connection ends (seq -1).
+            CloseSockets();
+            c_chbox = null;
+            c_slide = null;
+            UpdateControls(false);
         }
 
         private void menuItemStart_Click(object sender, System.EventArgs e)
         {
+            m_massWare.ResumeReceiving();
         }
 
         private void menuItemStop_Click(object sender, System.EventArgs e)
         {
+            m_massWare.PauseReceiving();
         }
 
         private void menuItemExit_Click(object sender, System.EventArgs e)
@@ -210,10 +217,14 @@ namespace VideoConferencing
         {
             string strMessage;
             byte[] data;
-            // Codes -1 and 1 return early and write nothing to the memo; every code other than -1,
-            // 1 and 2 is shown as chat from the teacher.
+            // Codes -1, 0 and 1 return early and write nothing to the memo; every code other than
+            // -1, 0, 1 and 2 is shown as chat from the teacher.
             switch (e.m_seq)
             {
+                // connected: nothing has arrived yet
+                case 0 :
+                    return;
+
                 case -1 : //Client
                     menuItemDisc_Click(null, null);
                     return;
@@ -258,8 +269,9 @@ namespace VideoConferencing
             Image img;
             try
             {
+                // Image.FromStream checks the data; under Mono new Bitmap(ms) does not.
                 MemoryStream ms = new MemoryStream(e.m_data);
-                img = new Bitmap(ms);
+                img = Image.FromStream(ms);
             }
             catch (Exception)
             {
@@ -333,7 +345,7 @@ namespace VideoConferencing
 
             // The file goes into the directory of the running module.
             string fileName = System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
-            string dir = Path.GetDirectoryName(fileName) + "\\";
+            string dir = Path.GetDirectoryName(fileName) + Path.DirectorySeparatorChar;
 
             bmpseq++;
             im.Save(dir + "a" + bmpseq + ".bmp", ImageFormat.Bmp);

@@ -6,7 +6,7 @@ namespace MySockets
 {
 	/// <summary>
 	/// Connecting client that raises ReceivedMessage with seq 0 on Start, then once per completed
-	/// receive, and with seq -1 when the peer resets the connection.
+	/// receive, and with seq -1 when the peer closes or resets the connection.
 	/// </summary>
 	public class TCPClient 
 	{
@@ -85,9 +85,14 @@ namespace MySockets
 			    // one event can carry part of a message or several.
 			    sockPkt.seq++;
 
-				// A return of zero means the peer closed gracefully; an empty array is still
-				// raised and another receive is posted.
+				// A return of zero means the peer closed gracefully: seq -1 is raised with no
+				// bytes and no further receive is posted.
 				int nBytesRec = sockPkt.sock.EndReceive(asyn);
+				if(nBytesRec == 0)
+				{
+					ReceivedMessage(this, new TCPSocketEventArgs(sockPkt.sock,-1,null));
+					return;
+				}
 				byte[] receivedBytes = new byte[nBytesRec];
 				for(int i=0;i<nBytesRec; i++)
 				{

@@ -105,7 +105,14 @@ namespace MySockets
 			    // connection.
 			    sockPkt.seq++;
 		       
+				// Zero bytes means the client closed the connection: seq -1 with no bytes, and no
+				// further receive.
 				int nBytesRec = sockPkt.sock.EndReceive(asyn);
+				if(nBytesRec == 0)
+				{
+					ReceivedMessage(this, new TCPSocketEventArgs(sockPkt.sock,-1,null));
+					return;
+				}
 				byte[] receivedBytes = new byte[nBytesRec];
 				for(int i=0;i<nBytesRec; i++)
 				{

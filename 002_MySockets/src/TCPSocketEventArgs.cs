@@ -4,8 +4,8 @@ using System.Net.Sockets;
 namespace MySockets
 {
 	/// <summary>
-	/// seq is 0 on connect, 1 and up per received chunk, and -1 on connection reset; msg is null
-	/// for 0 and -1.
+	/// seq is 0 on connect, 1 and up per received chunk, and -1 when the connection is closed or
+	/// reset; msg is null for 0 and -1.
 	/// </summary>
 	public class TCPSocketEventArgs : EventArgs
 	{

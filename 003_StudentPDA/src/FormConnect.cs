@@ -87,9 +87,8 @@ namespace StudentPDA
 				MessageBox.Show("IP Address and Port Numbers are required to connect to the Server\n");
 				return;
 			}
-			// Int16 holds at most 32767, so a larger port throws OverflowException and non-digit
-			// text throws FormatException; the default 5367 fits.
-			nPortChBox = Convert.ToInt16(txtBoxChbox.Text, 10);
+			// Non-digit text throws FormatException.
+			nPortChBox = Convert.ToInt32(txtBoxChbox.Text, 10);
 			DialogResult = DialogResult.OK;
 			Close();
 		}

@@ -154,14 +154,21 @@ namespace StudentPDA
 
 		private void menuItemDisc_Click(object sender, System.EventArgs e)
 		{
+			// Also reached from the chat socket's thread when the connection ends (seq -1).
+			CloseSockets();
+			c_chbox = null;
+			c_slide = null;
+			UpdateControls(false);
 		}
 
 		private void menuItemStart_Click(object sender, System.EventArgs e)
 		{
+			m_massWare.ResumeReceiving();
 		}
 
 		private void menuItemStop_Click(object sender, System.EventArgs e)
 		{
+			m_massWare.PauseReceiving();
 		}
 
 		private void menuItemExit_Click(object sender, System.EventArgs e)
@@ -216,6 +223,9 @@ namespace StudentPDA
 			// Invoke below.
 			switch((long)e.m_seq)
 			{
+				case 0:	//Connected, nothing received yet
+					return;
+
 				case -1:	//Socket.Close
 					menuItemDisc_Click(null, null);
 					return;
@@ -250,10 +260,10 @@ namespace StudentPDA
 			Image im;
 			try
 			{
-				// ms is left open because a Bitmap built from a stream needs that stream for its
-				// whole life.
+				// ms is left open because an image built from a stream needs that stream for its
+				// whole life. Image.FromStream checks the data; under Mono new Bitmap(ms) does not.
 				MemoryStream ms = new MemoryStream(e.m_data);
-				im = new Bitmap(ms);
+				im = Image.FromStream(ms);
 			}
 			catch (ArgumentException)
 			{
@@ -535,7 +545,7 @@ namespace StudentPDA
 			Image im = CaptureWindow.GetScreenImage();
 
 			string path = Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
-			string directory_path = Path.GetDirectoryName(path) + "\\";
+			string directory_path = Path.GetDirectoryName(path) + Path.DirectorySeparatorChar;
 			bmpseq++;
 			// bmpseq starts at 0 each run, so file names restart at a1.bmp next to the executable.
 			im.Save(directory_path + "a" + bmpseq + ".bmp", System.Drawing.Imaging.ImageFormat.Bmp);
