@@ -30,7 +30,8 @@ namespace Masslets.Display
 			Image frame;
 			try
 			{
-				frame = new Bitmap(new Bitmap(new MemoryStream(e.mData)), m_nWidth, m_nHeight);
+				using (Image decoded = Image.FromStream(new MemoryStream(e.mData)))
+					frame = new Bitmap(decoded, m_nWidth, m_nHeight);
 			}
 			catch (ArgumentException)
 			{
