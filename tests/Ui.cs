@@ -50,11 +50,7 @@ namespace Tests
 		public static void Wait(int ms)
 		{
 			Stopwatch watch = Stopwatch.StartNew();
-			while (watch.ElapsedMilliseconds < ms)
-			{
-				Application.DoEvents();
-				Thread.Sleep(10);
-			}
+			Until(() => watch.ElapsedMilliseconds >= ms, "the pause to end");
 		}
 
 		public static byte[] Png(int width, int height, Color color)
