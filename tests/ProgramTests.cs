@@ -73,6 +73,7 @@ namespace Tests
 
 				s.Connect(port);
 				Assert.True(s.Connected);
+				Ui.Until(() => s.Log.LastIndexOf("Ann joined") > s.Log.IndexOf("Ann left"), "the student to join again");
 				s.Teacher.Stop();
 				Ui.Until(() => !s.Connected, "the student to see the teacher leave");
 			}
