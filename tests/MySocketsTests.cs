@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using MySockets;
@@ -108,6 +110,40 @@ namespace Tests
 					left.Close();
 				server.Close();
 			}
+		}
+
+		/// <summary>
+		/// Each callback, handed a wait that Close ended, returns: a throw on a pool thread ends
+		/// the process.
+		/// </summary>
+		[Fact]
+		public void CallbacksOfAClosedSocketReturn()
+		{
+			Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			listener.Bind(new IPEndPoint(IPAddress.Loopback, 15530));
+			listener.Listen(1);
+			TCPClient client = new TCPClient("127.0.0.1", 15530);
+			Socket worker = listener.Accept();
+			IAsyncResult accept = listener.BeginAccept(null, listener);
+			StateObjectTcp tcp = new StateObjectTcp();
+			tcp.sock = worker;
+			IAsyncResult receive = worker.BeginReceive(tcp.dataBuffer, 0, StateObjectTcp.BUFFER_SIZE, SocketFlags.None, null, tcp);
+			Socket dgram = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+			dgram.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+			StateObjectUdp udp = new StateObjectUdp();
+			udp.sock = dgram;
+			udp.remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
+			IAsyncResult datagram = dgram.BeginReceiveFrom(udp.dataBuffer, 0, StateObjectUdp.BUFFER_SIZE, SocketFlags.None, ref udp.remoteEndPoint, null, udp);
+			listener.Close();
+			worker.Close();
+			dgram.Close();
+			client.Close();
+
+			TCPServer server = new TCPServer(15530);
+			server.OnTCPClientConnect(accept);
+			server.OnTCPDataReceived(receive);
+			client.OnTCPDataReceived(receive);
+			new UDPServer(15531).OnUDPDataReceived(datagram);
 		}
 
 		[Fact]

@@ -39,6 +39,32 @@ namespace Tests
 		}
 
 		[Theory]
+		[InlineData(typeof(VideoConferencing.FormConnect))]
+		[InlineData(typeof(StudentPDA.FormConnect))]
+		public void ConnectAsksAgainForAChatPortThatIsNoNumber(Type dialog)
+		{
+			using (Form connect = (Form)Activator.CreateInstance(dialog))
+			{
+				connect.Show();
+				TextBox port = Ui.Field<TextBox>(connect, "txtBoxChbox");
+				Assert.True(port.ReadOnly);
+				Ui.Call(Ui.Field<CheckBox>(connect, "chBoxDefault"), "OnClick", EventArgs.Empty);
+				Assert.False(port.ReadOnly);
+				Ui.Field<TextBox>(connect, "txtBoxName").Text = "Ann";
+				Ui.Field<TextBox>(connect, "txtBoxIP").Text = "127.0.0.1";
+				port.Text = "abc";
+				bool told = false;
+				Ui.Answering(() => Ui.Call(connect, "buttonOK_Click", null, EventArgs.Empty), connect, open =>
+				{
+					told = true;
+					open.Close();
+				});
+				Assert.True(told);
+				Assert.NotEqual(DialogResult.OK, connect.DialogResult);
+			}
+		}
+
+		[Theory]
 		[InlineData(typeof(VideoConferencing.FormVideo), 15377)]
 		[InlineData(typeof(StudentPDA.FormVideo), 15387)]
 		public void SlidesShowScaledToFitOrCentred(Type program, int port)

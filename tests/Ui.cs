@@ -53,6 +53,33 @@ namespace Tests
 			Until(() => watch.ElapsedMilliseconds >= ms, "the pause to end");
 		}
 
+		/// <summary>
+		/// Runs action with a timer that ticks inside any modal loop it starts, and hands each open
+		/// form but main to answer.
+		/// </summary>
+		public static void Answering(Action action, Form main, Action<Form> answer)
+		{
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			timer.Interval = 50;
+			timer.Tick += delegate
+			{
+				foreach (Form open in new ArrayList(Application.OpenForms))
+				{
+					if (open != main)
+						answer(open);
+				}
+			};
+			timer.Start();
+			try
+			{
+				action();
+			}
+			finally
+			{
+				timer.Dispose();
+			}
+		}
+
 		public static byte[] Png(int width, int height, Color color)
 		{
 			using (Bitmap image = new Bitmap(width, height))
@@ -104,31 +131,21 @@ namespace Tests
 		public void Connect(int port)
 		{
 			string unexpected = null;
-			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-			timer.Interval = 50;
-			timer.Tick += delegate
+			Ui.Answering(() => Ui.Call(Form, "menuItemConnect_Click", null, EventArgs.Empty), Form, open =>
 			{
-				foreach (Form open in new ArrayList(Application.OpenForms))
+				if (open.Name == "FormConnect")
 				{
-					if (open == Form)
-						continue;
-					if (open.Name == "FormConnect")
-					{
-						Ui.Field<TextBox>(open, "txtBoxName").Text = "Ann";
-						Ui.Field<TextBox>(open, "txtBoxIP").Text = "127.0.0.1";
-						Ui.Field<TextBox>(open, "txtBoxChbox").Text = port.ToString();
-						Ui.Call(open, "buttonOK_Click", null, EventArgs.Empty);
-					}
-					else
-					{
-						unexpected = open.Text;
-						open.Close();
-					}
+					Ui.Field<TextBox>(open, "txtBoxName").Text = "Ann";
+					Ui.Field<TextBox>(open, "txtBoxIP").Text = "127.0.0.1";
+					Ui.Field<TextBox>(open, "txtBoxChbox").Text = port.ToString();
+					Ui.Call(open, "buttonOK_Click", null, EventArgs.Empty);
 				}
-			};
-			timer.Start();
-			Ui.Call(Form, "menuItemConnect_Click", null, EventArgs.Empty);
-			timer.Dispose();
+				else
+				{
+					unexpected = open.Text;
+					open.Close();
+				}
+			});
 			Assert.Null(unexpected);
 		}
 

@@ -63,7 +63,7 @@ namespace VideoConferencing
         }
 
         /// <summary>
-        /// Only emptiness is checked; Convert.ToInt32 throws on text that is not a base-10 integer.
+        /// Emptiness is checked, and that the chat port is a base-10 integer.
         /// </summary>
         private void buttonOK_Click(object sender, System.EventArgs e)
         {
@@ -83,7 +83,16 @@ namespace VideoConferencing
                 return;
             }
 
-            nPortChBox = Convert.ToInt32(txtBoxChbox.Text, 10);
+            try
+            {
+                nPortChBox = Convert.ToInt32(txtBoxChbox.Text, 10);
+            }
+            catch (Exception)
+            {
+                // not a base-10 integer, or too large for one
+                MessageBox.Show("The ChatBox port must be a number\n");
+                return;
+            }
             // This is the only path to OK; the Cancel button returns Cancel through its own
             // DialogResult.
             this.DialogResult = DialogResult.OK;

@@ -101,6 +101,8 @@ namespace VideoConferencing
                     // socket is opened, and the catch below reports it.
                     ipAddress = IPAddress.Parse(dlgConnect.mStrIP);
 
+                    // Sockets left by an earlier try that did not connect are closed first.
+                    CloseSockets();
                     c_chbox = new TCPClient(dlgConnect.mStrIP, dlgConnect.nPortChBox);
                     c_chbox.ReceivedMessage += new TCPClient.ReceivedMsgEventHandler(c_chBox_RecievedMessage);
                     c_chbox.Start();
@@ -349,6 +351,7 @@ namespace VideoConferencing
 
             bmpseq++;
             im.Save(dir + "a" + bmpseq + ".bmp", ImageFormat.Bmp);
+            im.Dispose();
         }
 
         private void DisplayREmoteSlide(Image im)
@@ -357,7 +360,9 @@ namespace VideoConferencing
             if( mOldWidth != im.Width  || mOldHeight != im.Height)
                 ResizeSildeWindow(im.Width, im.Height);
 
+            Image old = picBoxSlide.Image;
             picBoxSlide.Image = im;
+            if (old != null) old.Dispose();
         }
 
         private void AppendText(string text)

@@ -22,14 +22,31 @@ namespace MySockets
 			IPHostEntry hostEntry = Dns.GetHostEntry(strIP);
 			IPEndPoint ep = new IPEndPoint(hostEntry.AddressList[0],port);
 			m_sock = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
-			m_sock.Connect(ep);                                      
+			try
+			{
+				m_sock.Connect(ep);                                      
+			}
+			catch
+			{
+				// the caller gets no client to close
+				m_sock.Close();
+				throw;
+			}
         }
 
 		public TCPClient(IPAddress ip, int port)
 		{
 			m_sock = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
 			IPEndPoint ep = new IPEndPoint(ip,port);
-			m_sock.Connect(ep);
+			try
+			{
+				m_sock.Connect(ep);
+			}
+			catch
+			{
+				m_sock.Close();
+				throw;
+			}
 		}
 
 		public void Start()
@@ -104,7 +121,8 @@ namespace MySockets
             }
 			catch(ObjectDisposedException)
 			{
-                throw(new Exception("\nOnDataReceived: Socket has been closed\n"));  
+				// Close ended the pending receive.
+				return;
             }
             catch(SocketException se)
 			{

@@ -47,14 +47,16 @@ namespace MySockets
             // The backlog limits pending, not-yet-accepted connections; it does not cap the number
             // of connected clients.
             m_sock.Listen(TCPServer.MAX_CLIENT_NUMBER);
-			m_sock.BeginAccept(new AsyncCallback(OnTCPClientConnect), null);			
+			m_sock.BeginAccept(new AsyncCallback(OnTCPClientConnect), m_sock);			
         }
 		
 		public void OnTCPClientConnect(IAsyncResult asyn)
 		{
 			try
 			{	        
-				Socket workerSocket = m_sock.EndAccept(asyn);     
+				// The listening socket comes with the result: Close sets m_sock to null.
+				Socket listener = (Socket)asyn.AsyncState;
+				Socket workerSocket = listener.EndAccept(asyn);     
 				StateObjectTcp state = new StateObjectTcp();
 				state.sock = workerSocket;
 				state.seq = 0;
@@ -64,11 +66,12 @@ namespace MySockets
 				// Receive is posted before the next accept; an exception in either stops accepting
 				// further clients.
 				WaitForTCPData(state);
-				m_sock.BeginAccept(new AsyncCallback(OnTCPClientConnect), null); 
+				listener.BeginAccept(new AsyncCallback(OnTCPClientConnect), listener); 
 			}
 			catch(ObjectDisposedException)
 			{
-				throw(new Exception("\n OnTCPClientConnection: Socket has been closed\n"));  
+				// Close ended the wait for a client.
+				return;
 			}
 			catch(SocketException se)
 			{
@@ -123,7 +126,8 @@ namespace MySockets
             }
 			catch(ObjectDisposedException)
 			{
-                throw(new Exception("\nOnDataReceived: Socket has been closed\n"));  
+				// The worker socket was closed while its receive was pending.
+				return;
             }
             catch(SocketException se)
 			{

@@ -78,13 +78,17 @@ namespace MySockets
 		{
 			// Start is a no-op once started, so Resume only reopens the socket after Close.
 			Start();
-			m_bSetPause = false;
-			// Re-arm only if the callback actually stopped; otherwise a receive is still pending
-			// and a second would run alongside it.
-			if(m_bPaused)
+			// The lock keeps the callback from reading the pause between these two flags.
+			lock(this)
 			{
-				m_bPaused = false;
-				WaitForUDPData(m_sock);
+				m_bSetPause = false;
+				// Re-arm only if the callback actually stopped; otherwise a receive is still pending
+				// and a second would run alongside it.
+				if(m_bPaused)
+				{
+					m_bPaused = false;
+					WaitForUDPData(m_sock);
+				}
 			}
 		}
 
@@ -128,14 +132,18 @@ namespace MySockets
 				string strIp = ((IPEndPoint)state.remoteEndPoint).Address.ToString();		
 				ReceivedMessage(this, new UDPSocketEventArgs(receivedBytes,strIp)); 
 				// m_bPaused is set only here, telling Resume that no receive is outstanding.
-				if(!m_bSetPause)
-					WaitForUDPData(state.sock);
-				else
-					m_bPaused = true;
+				lock(this)
+				{
+					if(!m_bSetPause)
+						WaitForUDPData(state.sock);
+					else
+						m_bPaused = true;
+				}
 			}
 			catch(ObjectDisposedException)
 			{
-				throw(new Exception("\nOnDataReceived: Socket has been closed\n"));  
+				// Close ended the pending receive.
+				return;
 			}
 			catch(SocketException se)
 			{

@@ -87,8 +87,16 @@ namespace StudentPDA
 				MessageBox.Show("IP Address and Port Numbers are required to connect to the Server\n");
 				return;
 			}
-			// Non-digit text throws FormatException.
-			nPortChBox = Convert.ToInt32(txtBoxChbox.Text, 10);
+			try
+			{
+				nPortChBox = Convert.ToInt32(txtBoxChbox.Text, 10);
+			}
+			catch (Exception)
+			{
+				// non-digit text, or too large for an Int32
+				MessageBox.Show("The ChatBox port must be a number\n");
+				return;
+			}
 			DialogResult = DialogResult.OK;
 			Close();
 		}

@@ -92,6 +92,8 @@ namespace StudentPDA
 					// Parse throws FormatException on anything but a literal IP address, such as a
 					// host name; the catch below reports it.
 					IPAddress ipaddress = IPAddress.Parse(dlg.mStrIP);
+					// Sockets left by an earlier try that did not connect are closed first.
+					CloseSockets();
 					c_chbox = new TCPClient(dlg.mStrIP, dlg.nPortChBox);
 					c_chbox.ReceivedMessage += new TCPClient.ReceivedMsgEventHandler(c_chBox_RecievedMessage);
 					c_chbox.Start();
@@ -536,7 +538,10 @@ namespace StudentPDA
 			if ((mOldWidth != im.Width) || (mOldHeight != im.Height))
 				ResizeSildeWindow(im.Width, im.Height);
 
+			Image old = picBoxSlide.Image;
 			picBoxSlide.Image = im;
+			if (old != null)
+				old.Dispose();
 		}
 		#region debug temp
 
@@ -549,6 +554,7 @@ namespace StudentPDA
 			bmpseq++;
 			// bmpseq starts at 0 each run, so file names restart at a1.bmp next to the executable.
 			im.Save(directory_path + "a" + bmpseq + ".bmp", System.Drawing.Imaging.ImageFormat.Bmp);
+			im.Dispose();
 		}
 
 		#endregion
