@@ -152,8 +152,8 @@ namespace Tests
 			{
 				foreach (string file in files)
 					File.Delete(file);
-				Ui.Call(s.Form, "menuItem1_Click", null, EventArgs.Empty);
-				Ui.Call(s.Form, "menuItem1_Click", null, EventArgs.Empty);
+				Ui.Call(s.Form, "menuItemEdit_Click", null, EventArgs.Empty);
+				Ui.Call(s.Form, "menuItemEdit_Click", null, EventArgs.Empty);
 				foreach (string file in files)
 				{
 					using (Image image = Image.FromFile(file))

@@ -8,11 +8,11 @@ namespace MySockets
 	public class UDPSocketEventArgs: EventArgs
 	{
 		byte[] data;
-		string strip;
+		string strIp;
 		public UDPSocketEventArgs(byte[] dt, string str)
 		{
 			data = dt;
-			strip = str;
+			strIp = str;
 		}
 
 		public byte[] m_data
@@ -28,7 +28,7 @@ namespace MySockets
 		{
 			get
 			{
-				return strip;			
+				return strIp;			
 			}
 		}
 

@@ -50,7 +50,7 @@ namespace StudentPDA
 		private Button btnSend;
 		private TextBox txtBoxSend;
 		private MenuItem menuItemDisc;
-		private MenuItem menuItem1;
+		private MenuItem menuItemEdit;
 		private TabPage tabPageSlide;
 		private TabPage tabPageVideo;
 		private PictureBox picBoxSlide;
@@ -95,7 +95,7 @@ namespace StudentPDA
 					// Sockets left by an earlier try that did not connect are closed first.
 					CloseSockets();
 					c_chbox = new TCPClient(dlg.mStrIP, dlg.nPortChBox);
-					c_chbox.ReceivedMessage += new TCPClient.ReceivedMsgEventHandler(c_chBox_RecievedMessage);
+					c_chbox.ReceivedMessage += new TCPClient.ReceivedMsgEventHandler(c_chbox_ReceivedMessage);
 					c_chbox.Start();
 					// Slides are taken on local port 5368, the same number as the default slide
 					// port in FormConnect.
@@ -217,7 +217,7 @@ namespace StudentPDA
 				}
 		}
 
-		private void c_chBox_RecievedMessage(object sender, TCPSocketEventArgs e)
+		private void c_chbox_ReceivedMessage(object sender, TCPSocketEventArgs e)
 		{
 			string strText;
 			
@@ -272,10 +272,10 @@ namespace StudentPDA
 				// datagram does not hold a readable image
 				return;
 			}
-			picBoxSlide.Invoke(new UpdateVideoCallback(this.DisplayREmoteSlide), new object[] {im});
+			picBoxSlide.Invoke(new UpdateVideoCallback(this.DisplayRemoteSlide), new object[] {im});
 		}	
 
-		private void DataREadyCallBack(object sender, MassWare.AppEventArgs e)
+		private void DataReadyCallBack(object sender, MassWare.AppEventArgs e)
 		{
 			MemoryStream ms = new MemoryStream(e.mData);
 			picBox.Image = new Bitmap(ms);
@@ -325,7 +325,7 @@ namespace StudentPDA
 			this.menuItemStart = new System.Windows.Forms.MenuItem();
 			this.menuItemStop = new System.Windows.Forms.MenuItem();
 			this.menuItemExit = new System.Windows.Forms.MenuItem();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.menuItemEdit = new System.Windows.Forms.MenuItem();
 			this.tabCtr = new System.Windows.Forms.TabControl();
 			this.tabPageChatBox = new System.Windows.Forms.TabPage();
 			this.btnSend = new System.Windows.Forms.Button();
@@ -344,7 +344,7 @@ namespace StudentPDA
 			// mainMenu1
 			// 
 			this.mainMenu1.MenuItems.Add(this.menuItemControl);
-			this.mainMenu1.MenuItems.Add(this.menuItem1);
+			this.mainMenu1.MenuItems.Add(this.menuItemEdit);
 			// 
 			// menuItemControl
 			// 
@@ -380,10 +380,10 @@ namespace StudentPDA
 			this.menuItemExit.Text = "Exit";
 			this.menuItemExit.Click += new System.EventHandler(this.menuItemExit_Click);
 			// 
-			// menuItem1
+			// menuItemEdit
 			// 
-			this.menuItem1.Text = "Edit";
-			this.menuItem1.Click += new System.EventHandler(this.menuItem1_Click);
+			this.menuItemEdit.Text = "Edit";
+			this.menuItemEdit.Click += new System.EventHandler(this.menuItemEdit_Click);
 			// 
 			// tabCtr
 			// 
@@ -496,7 +496,7 @@ namespace StudentPDA
 		}
 
 		// change size of the image 
-		private void ResizeSildeWindow(int width, int height)		
+		private void ResizeSlideWindow(int width, int height)		
 		{
 			// first reset the picture box
 			picBoxSlide.Dock = DockStyle.Fill;
@@ -532,11 +532,11 @@ namespace StudentPDA
 			mOldHeight = height;
 		}
 
-		private void DisplayREmoteSlide(Image im)
+		private void DisplayRemoteSlide(Image im)
 		{
 			// if size is not equal to the current size
 			if ((mOldWidth != im.Width) || (mOldHeight != im.Height))
-				ResizeSildeWindow(im.Width, im.Height);
+				ResizeSlideWindow(im.Width, im.Height);
 
 			Image old = picBoxSlide.Image;
 			picBoxSlide.Image = im;
@@ -545,7 +545,7 @@ namespace StudentPDA
 		}
 		#region debug temp
 
-		private void menuItem1_Click(object sender, System.EventArgs e)
+		private void menuItemEdit_Click(object sender, System.EventArgs e)
 		{
 			Image im = CaptureWindow.GetScreenImage();
 

@@ -60,7 +60,7 @@ namespace VideoConferencing
         private System.Windows.Forms.TextBox txtBoxSend;
         private System.Windows.Forms.PictureBox picBoxSlide;
         private System.Windows.Forms.MenuItem menuItemDisc;
-        private System.Windows.Forms.MenuItem menuItem1;
+        private System.Windows.Forms.MenuItem menuItemEdit;
 
 		public FormVideo()
 		{
@@ -104,7 +104,7 @@ namespace VideoConferencing
                     // Sockets left by an earlier try that did not connect are closed first.
                     CloseSockets();
                     c_chbox = new TCPClient(dlgConnect.mStrIP, dlgConnect.nPortChBox);
-                    c_chbox.ReceivedMessage += new TCPClient.ReceivedMsgEventHandler(c_chBox_RecievedMessage);
+                    c_chbox.ReceivedMessage += new TCPClient.ReceivedMsgEventHandler(c_chbox_ReceivedMessage);
                     c_chbox.Start();
 
                     // The slide listener always binds 5368, whatever the dialog shows; only the
@@ -215,7 +215,7 @@ namespace VideoConferencing
             }
         }
 
-        private void c_chBox_RecievedMessage(object sender, TCPSocketEventArgs e)
+        private void c_chbox_ReceivedMessage(object sender, TCPSocketEventArgs e)
         {
             string strMessage;
             byte[] data;
@@ -281,12 +281,12 @@ namespace VideoConferencing
                 return;
             }
 
-            picBoxSlide.Invoke(new UpdateVideoCallback(DisplayREmoteSlide), new object[]
+            picBoxSlide.Invoke(new UpdateVideoCallback(DisplayRemoteSlide), new object[]
                 { img });
 
         }
 
-        private void DataREadyCallBack(object sender, AppEventArgs e)
+        private void DataReadyCallBack(object sender, AppEventArgs e)
         {
             MemoryStream ms = new MemoryStream(e.mData);
             // This sets a control directly, so it must be called on the UI thread.
@@ -309,11 +309,11 @@ namespace VideoConferencing
 
         /// <summary>
         /// Filling and then undocking resets the box to the page size (240 x 245), so shrinking
-        /// never builds on the previous slide. For a 480 x 300 slide, whratio is 2.0 and hwratio is
+        /// never builds on the previous slide. For a 480 x 300 slide, ratiow is 2.0 and ratioh is
         /// about 1.22; the height becomes 300 / 2 = 150, the width stays 240, and the image is
         /// stretched. A slide that fits is centred without scaling.
         /// </summary>
-        private void ResizeSildeWindow(int width, int height)
+        private void ResizeSlideWindow(int width, int height)
         {
             //try to keep the aspect ratio
 	        
@@ -322,26 +322,26 @@ namespace VideoConferencing
 
             if(width > picBoxSlide.Width || height > picBoxSlide.Height )
             {
-                double whratio = (double) width / (double) picBoxSlide.Width;
-                double hwratio = (double) height / (double) picBoxSlide.Height;
+                double ratiow = (double) width / (double) picBoxSlide.Width;
+                double ratioh = (double) height / (double) picBoxSlide.Height;
 
-                if (whratio > hwratio)
-                    picBoxSlide.Height = (int)(height/whratio);
+                if (ratiow > ratioh)
+                    picBoxSlide.Height = (int)(height/ratiow);
                 else
-                    picBoxSlide.Width  = (int)(width/hwratio);
+                    picBoxSlide.Width  = (int)(width/ratioh);
 
                 picBoxSlide.SizeMode = PictureBoxSizeMode.StretchImage;
             }
             else
                 picBoxSlide.SizeMode = PictureBoxSizeMode.CenterImage;
 
-            // Remembered so DisplayREmoteSlide resizes only when the slide size changes.
+            // Remembered so DisplayRemoteSlide resizes only when the slide size changes.
             mOldWidth = width;
             mOldHeight = height;
 
         }
 
-        private void menuItem1_Click(object sender, System.EventArgs e)
+        private void menuItemEdit_Click(object sender, System.EventArgs e)
         {
             Image im = CaptureWindow.GetScreenImage();
 
@@ -354,11 +354,11 @@ namespace VideoConferencing
             im.Dispose();
         }
 
-        private void DisplayREmoteSlide(Image im)
+        private void DisplayRemoteSlide(Image im)
         {
             
             if( mOldWidth != im.Width  || mOldHeight != im.Height)
-                ResizeSildeWindow(im.Width, im.Height);
+                ResizeSlideWindow(im.Width, im.Height);
 
             Image old = picBoxSlide.Image;
             picBoxSlide.Image = im;
@@ -412,7 +412,7 @@ namespace VideoConferencing
             this.picBox = new System.Windows.Forms.PictureBox();
             this.tabPageSlide = new System.Windows.Forms.TabPage();
             this.picBoxSlide = new System.Windows.Forms.PictureBox();
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
+            this.menuItemEdit = new System.Windows.Forms.MenuItem();
             this.tabCtr.SuspendLayout();
             this.tabPageVideo.SuspendLayout();
             this.tabPageSlide.SuspendLayout();
@@ -421,7 +421,7 @@ namespace VideoConferencing
             // mainMenu1
             // 
             this.mainMenu1.MenuItems.Add(this.menuItemControl);
-            this.mainMenu1.MenuItems.Add(this.menuItem1);
+            this.mainMenu1.MenuItems.Add(this.menuItemEdit);
             // 
             // menuItemControl
             // 
@@ -527,10 +527,10 @@ namespace VideoConferencing
             this.picBoxSlide.Name = "picBoxSlide";
             this.picBoxSlide.Size = new System.Drawing.Size(240, 245);
             // 
-            // menuItem1
+            // menuItemEdit
             // 
-            this.menuItem1.Text = "Edit";
-            this.menuItem1.Click += new System.EventHandler(this.menuItem1_Click);
+            this.menuItemEdit.Text = "Edit";
+            this.menuItemEdit.Click += new System.EventHandler(this.menuItemEdit_Click);
             // 
             // FormVideo
             // 
