@@ -126,9 +126,9 @@ namespace MySockets
             }
             catch(SocketException se)
 			{
-				// 10054 is the Winsock connection-reset code; subscribers get seq -1 and no bytes
-				// before the exception propagates.
-				if(se.ErrorCode == 10054) // Error code for Connection reset by peer
+				// On a connection reset subscribers get seq -1 and no bytes before the exception
+				// propagates.
+				if(se.SocketErrorCode == SocketError.ConnectionReset)
 				{
 					ReceivedMessage(this, new TCPSocketEventArgs(sockPkt.sock,-1,null));
 				}

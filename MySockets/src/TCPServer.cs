@@ -131,9 +131,9 @@ namespace MySockets
             }
             catch(SocketException se)
 			{
-				// 10054 is the Winsock connection-reset code; the -1 event lets subscribers drop
-				// this client before the exception propagates.
-				if(se.ErrorCode == 10054) // Error code for Connection reset by peer
+				// On a connection reset the -1 event lets subscribers drop this client before the
+				// exception propagates.
+				if(se.SocketErrorCode == SocketError.ConnectionReset)
 				{
 					ReceivedMessage(this, new TCPSocketEventArgs(sockPkt.sock,-1,null));
 				}

@@ -99,7 +99,7 @@ namespace StudentPDA
 					c_chbox.Start();
 					// Slides are taken on local port 5368, the same number as the default slide
 					// port in FormConnect.
-					c_slide = new UDPServer(5368);
+					c_slide = new UDPServer(UDPServer.PORTSLIDE);
 					c_slide.ReceivedMessage += new MySockets.UDPServer.ReceivedMsgEventHandler(c_slide_ReceivedMessage);
 					// Controls switch to the connected state only if Start left the socket
 					// connected.

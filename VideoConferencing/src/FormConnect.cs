@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
+using MySockets;
 
 namespace VideoConferencing
 {
@@ -41,10 +42,10 @@ namespace VideoConferencing
             InitializeComponent();
 
             // These defaults match the values the check box restores.
-            txtBoxVideo.Text = Convert.ToString(5365);
-            txtBoxAudio.Text = Convert.ToString(5366);
-            txtBoxChbox.Text = Convert.ToString(5367);
-            txtBoxSlide.Text = Convert.ToString(5368);
+            txtBoxVideo.Text = Convert.ToString(UDPServer.PORTVIDEO);
+            txtBoxAudio.Text = Convert.ToString(UDPServer.PORTAUDIO);
+            txtBoxChbox.Text = Convert.ToString(TCPServer.PORTCHBOX);
+            txtBoxSlide.Text = Convert.ToString(UDPServer.PORTSLIDE);
         }
 
         /// <summary>
@@ -106,10 +107,10 @@ namespace VideoConferencing
             // and keeps the current values.
             if( chBoxDefault.Checked == true)
             {
-                txtBoxVideo.Text = "" + 5365;
-                txtBoxAudio.Text = "" + 5366;
-                txtBoxChbox.Text = "" + 5367;
-                txtBoxSlide.Text = "" + 5368;
+                txtBoxVideo.Text = "" + UDPServer.PORTVIDEO;
+                txtBoxAudio.Text = "" + UDPServer.PORTAUDIO;
+                txtBoxChbox.Text = "" + TCPServer.PORTCHBOX;
+                txtBoxSlide.Text = "" + UDPServer.PORTSLIDE;
             }
             txtBoxVideo.ReadOnly = chBoxDefault.Checked;
             txtBoxAudio.ReadOnly = chBoxDefault.Checked;

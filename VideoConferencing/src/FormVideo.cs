@@ -109,7 +109,7 @@ namespace VideoConferencing
 
                     // The slide listener always binds 5368, whatever the dialog shows; only the
                     // chat port comes from the dialog.
-                    c_slide = new UDPServer(5368);
+                    c_slide = new UDPServer(UDPServer.PORTSLIDE);
                     c_slide.ReceivedMessage += new UDPServer.ReceivedMsgEventHandler(c_slide_ReceivedMessage);
 
                     // Connect and Disconnect are swapped only once the chat socket reports it is
