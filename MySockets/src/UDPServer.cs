@@ -98,8 +98,7 @@ namespace MySockets
 			{
 				// Placeholder any-address endpoint that EndReceiveFrom overwrites with the
 				// sender's address.
-				IPEndPoint remoteEp = new IPEndPoint(IPAddress.Any, 0);
-				EndPoint iep = (EndPoint)remoteEp;
+				EndPoint iep = new IPEndPoint(IPAddress.Any, 0);
 
 				StateObjectUdp state = new StateObjectUdp();		
 				state.sock = sc;
@@ -122,8 +121,7 @@ namespace MySockets
 			try
 			{
 				StateObjectUdp state = (StateObjectUdp)asyn.AsyncState;
-				int nBytesRec = 0;
-				nBytesRec = state.sock.EndReceiveFrom(asyn, ref state.remoteEndPoint);
+				int nBytesRec = state.sock.EndReceiveFrom(asyn, ref state.remoteEndPoint);
 				byte[] receivedBytes = new byte[nBytesRec];
 				for(int i=0;i<nBytesRec; i++)
 				{

@@ -52,10 +52,10 @@ namespace StudentPDA
 		public FormConnect()
 		{
 			InitializeComponent();
-			txtBoxVideo.Text = (DefaultPortVideo).ToString();
-			txtBoxAudio.Text = (DefaultPortAudio).ToString();
-			txtBoxChbox.Text = (DefaultPortChbox).ToString();
-			txtBoxSlide.Text = (DefaultPortSlide).ToString();
+			txtBoxVideo.Text = DefaultPortVideo.ToString();
+			txtBoxAudio.Text = DefaultPortAudio.ToString();
+			txtBoxChbox.Text = DefaultPortChbox.ToString();
+			txtBoxSlide.Text = DefaultPortSlide.ToString();
 		}
 
 		public string mStrIP

@@ -91,7 +91,7 @@ namespace StudentPDA
 				{
 					// Parse throws FormatException on anything but a literal IP address, such as a
 					// host name; the catch below reports it.
-					IPAddress ipaddress = IPAddress.Parse(dlg.mStrIP);
+					IPAddress.Parse(dlg.mStrIP);
 					// Sockets left by an earlier try that did not connect are closed first.
 					CloseSockets();
 					c_chbox = new TCPClient(dlg.mStrIP, dlg.nPortChBox);
@@ -223,7 +223,7 @@ namespace StudentPDA
 			
 			// Cases that return write nothing to the memo; only case 2 and the default reach the
 			// Invoke below.
-			switch((long)e.m_seq)
+			switch(e.m_seq)
 			{
 				case 0:	//Connected, nothing received yet
 					return;
@@ -508,8 +508,8 @@ namespace StudentPDA
 			if (width > picBoxSlide.Width || height > picBoxSlide.Height)
 			{					
 				// find out the current ratio
-				double ratiow = (double)width / (double)picBoxSlide.Width;
-				double ratioh = (double)height / (double)picBoxSlide.Height;
+				double ratiow = (double)width / picBoxSlide.Width;
+				double ratioh = (double)height / picBoxSlide.Height;
 
 				// The larger ratio sets the scale. A 480x320 slide in 240x245 gives ratiow 2.0 and
 				// ratioh 1.31, so the height becomes 160 and the width stays 240.

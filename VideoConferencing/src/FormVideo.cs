@@ -94,12 +94,11 @@ namespace VideoConferencing
             if (dlgConnect.ShowDialog() == DialogResult.OK)
             {
                 m_strStudentName = dlgConnect.mStrName;
-                IPAddress ipAddress;
                 try
                 {
-                    // The parsed value is not used; Parse throws on a malformed address before any
-                    // socket is opened, and the catch below reports it.
-                    ipAddress = IPAddress.Parse(dlgConnect.mStrIP);
+                    // Parse throws on a malformed address before any socket is opened, and the
+                    // catch below reports it.
+                    IPAddress.Parse(dlgConnect.mStrIP);
 
                     // Sockets left by an earlier try that did not connect are closed first.
                     CloseSockets();
@@ -322,8 +321,8 @@ namespace VideoConferencing
 
             if(width > picBoxSlide.Width || height > picBoxSlide.Height )
             {
-                double ratiow = (double) width / (double) picBoxSlide.Width;
-                double ratioh = (double) height / (double) picBoxSlide.Height;
+                double ratiow = (double) width / picBoxSlide.Width;
+                double ratioh = (double) height / picBoxSlide.Height;
 
                 if (ratiow > ratioh)
                     picBoxSlide.Height = (int)(height/ratiow);
